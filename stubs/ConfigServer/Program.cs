@@ -7,12 +7,13 @@ using System.Text.Json;
 
 var app = WebApplication.CreateBuilder(args).Build();
 var tokens = new ConcurrentDictionary<string, DateTime>();
+var unauthorized = Results.Json(new { isSuccessful = false }, statusCode: StatusCodes.Status401Unauthorized);
 
 app.MapPost("/api/token", async (HttpRequest request) =>
 {
     var credentials = await JsonSerializer.DeserializeAsync<Credentials>(request.Body, JsonSerializerOptions.Web);
     if (credentials?.AppKey != app.Configuration["AppKey"] || credentials?.AppSecret != app.Configuration["AppSecret"])
-        return Results.Json(new { isSuccessful = false }, statusCode: StatusCodes.Status401Unauthorized);
+        return unauthorized;
 
     var accessToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     var expires = DateTime.Now.AddHours(1);
@@ -24,7 +25,7 @@ app.MapGet("/api/configuration", (HttpRequest request) =>
 {
     var authorization = request.Headers.Authorization.ToString();
     if (!authorization.StartsWith("Bearer ") || !tokens.TryGetValue(authorization[7..], out var expires) || expires <= DateTime.Now)
-        return Results.Json(new { isSuccessful = false }, statusCode: StatusCodes.Status401Unauthorized);
+        return unauthorized;
 
     var settings = app.Configuration.GetSection("Settings").AsEnumerable(makePathsRelative: true)
         .Where(pair => pair.Value != null)
