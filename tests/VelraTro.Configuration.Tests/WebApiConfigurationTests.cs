@@ -41,6 +41,7 @@ namespace VelraTro.Configuration.Tests
             var config = Build();
 
             Assert.Equal("remote", config["Name"]);
+            Assert.Equal("remote", config["name"]);
             Assert.Contains("\"appKey\":\"key\"", _server.TokenBodies.Single());
             Assert.Contains("\"appSecret\":\"secret\"", _server.TokenBodies.Single());
             Assert.Equal("Bearer token1", _server.ConfigAuthorizations.Single());
@@ -71,9 +72,10 @@ namespace VelraTro.Configuration.Tests
         [Fact]
         public void ServerErrorFallsBackToCacheOnlyWhenOptional()
         {
-            File.WriteAllText("remotesettings.json", "[{\"Key\":\"Name\",\"Value\":\"cached\"}]");
             _server.Status = HttpStatusCode.InternalServerError;
+            Assert.Null(Build(optional: true)["Name"]);
 
+            File.WriteAllText("remotesettings.json", "[{\"Key\":\"Name\",\"Value\":\"cached\"}]");
             Assert.Equal("cached", Build(optional: true)["Name"]);
             var error = Assert.Throws<Exception>(() => Build(optional: false));
             Assert.Contains("InternalServerError", error.Message);

@@ -63,8 +63,8 @@ namespace Microsoft.Extensions.Configuration.WebApi
         public override void Load()
         {
             var keyValuePairs = this.GetRemoteConfigAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-            Data = new ConcurrentDictionary<string, string>();
-            keyValuePairs.ForEach(c => this.Data.Add(c));
+            Data = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            keyValuePairs?.ForEach(c => this.Data.Add(c));
         }
 
         #region Private methods
@@ -163,7 +163,8 @@ namespace Microsoft.Extensions.Configuration.WebApi
                 if (!_source.Optional)
                     throw;
 
-                configJson = ReadFromLocal();
+                if (File.Exists(Directory.GetCurrentDirectory() + configFilename))
+                    configJson = ReadFromLocal();
             }
 
             if (string.IsNullOrWhiteSpace(configJson) == false)
