@@ -70,14 +70,12 @@ namespace Microsoft.Extensions.Configuration.WebApi
         #region Private methods
         private void WriteToLocal(string resp)
         {
-            string path = Directory.GetCurrentDirectory() + configFilename;
-            File.WriteAllText(path, resp);
+            File.WriteAllText(Directory.GetCurrentDirectory() + configFilename, resp);
         }
 
         private string ReadFromLocal()
         {
-            string path = Directory.GetCurrentDirectory() + configFilename;
-            return File.ReadAllText(path);
+            return File.ReadAllText(Directory.GetCurrentDirectory() + configFilename);
         }
 
         private async Task<List<KeyValuePair<string, string>>> GetRemoteConfigAsync()
